@@ -137,8 +137,7 @@ namespace XmlaAccessPoint
 			HttpResponse response = HttpContext.Current.Response;
 			if (request.Headers["Accept-encoding"] != null)
 			{
-				// The gzip branch is also chosen when the header is exactly "identity".
-				if (request.Headers["Accept-encoding"].Contains("gzip") || (request.Headers["Accept-encoding"] == "identity"))
+				if (request.Headers["Accept-encoding"].Contains("gzip"))
 				{
 					response.Filter = new System.IO.Compression.GZipStream(response.Filter, System.IO.Compression.CompressionMode.Compress, true);
 					response.AppendHeader("Content-encoding", "gzip");

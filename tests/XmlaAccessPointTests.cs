@@ -106,5 +106,8 @@ public class XmlaAccessPointTests : IClassFixture<Host>
 			Assert.Equal(plain, new StreamReader(decompressed).ReadToEnd());
 			Assert.True(response.Headers.CacheControl.NoCache);
 		}
+		HttpResponseMessage identity = host.Post(null, Mdx, "identity");
+		Assert.Empty(identity.Content.Headers.ContentEncoding);
+		Assert.Equal(plain, identity.Content.ReadAsStringAsync().Result);
 	}
 }
