@@ -69,24 +69,31 @@ namespace XmlaAccessPoint
 				}
 
 				string strSOAPAction = Request.Headers["SOAPAction"];
-				XmlReader reader;
-				if (strSOAPAction != null) {
-					// The request type comes only from the ending of the SOAPAction header,
-					// compared case-insensitively; any other ending counts as Discover.
-					reader = server.SendXmlaRequest(
-						(strSOAPAction.ToLower().EndsWith("execute")) ? XmlaRequestType.Execute : XmlaRequestType.Discover,
-						new MemoryStream(bXmlaRequest));
-				} else
-					reader = server.SendXmlaRequest(XmlaRequestType.Unspecified, new MemoryStream(bXmlaRequest));
+				XmlReader reader = null;
 				string XmlResponse = "";
-				// Only the first node is read; if the reader yields nothing, an empty string is
-				// sent.
-				if (reader.Read())
+				try
 				{
-					XmlResponse = reader.ReadOuterXml();
+					if (strSOAPAction != null) {
+						// The request type comes only from the ending of the SOAPAction header,
+						// compared case-insensitively; any other ending counts as Discover.
+						reader = server.SendXmlaRequest(
+							(strSOAPAction.ToLower().EndsWith("execute")) ? XmlaRequestType.Execute : XmlaRequestType.Discover,
+							new MemoryStream(bXmlaRequest));
+					} else
+						reader = server.SendXmlaRequest(XmlaRequestType.Unspecified, new MemoryStream(bXmlaRequest));
+					// Only the first node is read; if the reader yields nothing, an empty string is
+					// sent.
+					if (reader.Read())
+					{
+						XmlResponse = reader.ReadOuterXml();
+					}
 				}
-				reader.Close();
-				server.Disconnect();
+				finally
+				{
+					if (reader != null)
+						reader.Close();
+					server.Disconnect();
+				}
 
 				// Discover answers are passed through as is; Execute, unspecified or missing
 				// SOAPAction get the slicer stripping.
